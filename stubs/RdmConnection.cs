@@ -108,7 +108,7 @@ namespace Raima.Rdm
         // Values may follow VALUES without parentheses; SQLite gets them in parentheses.
         public string CommandText {
             get => command.CommandText;
-            set => command.CommandText = Regex.Replace(value, @"\bVALUES\s+(?!\()(.*)$", "VALUES ($1)", RegexOptions.IgnoreCase);
+            set => command.CommandText = Regex.Replace(value, @"\bVALUES\s+(?![\s(])(.*)$", "VALUES ($1)", RegexOptions.IgnoreCase);
         }
 
         // Parameters bind to :name in the SQL.
