@@ -1,7 +1,7 @@
 // Stand-in for the ADO.NET client of the embedded SQL database (namespace Raima.Rdm), which no
 // registry serves: not the real provider. It holds only the members that src/Program.cs calls and
 // runs their SQL in SQLite through Microsoft.Data.Sqlite. Each database is the file <name>.db in
-// the current folder, kept in SQLite's WAL journal so that several connections share it.
+// the current folder, created in SQLite's WAL journal so that several connections share it.
 using System;
 using System.Data.Common;
 using System.IO;
@@ -44,7 +44,6 @@ namespace Raima.Rdm
             var file = new SqliteConnectionStringBuilder { DataSource = name + ".db", Mode = mode, Pooling = false };
             database = new SqliteConnection(file.ToString());
             database.Open();
-            new SqliteCommand("PRAGMA journal_mode=WAL", database).ExecuteNonQuery();
         }
 
         public void Close()
@@ -82,6 +81,9 @@ namespace Raima.Rdm
                     if (File.Exists(name + ".db"))
                         throw new InvalidOperationException($"Database {name} already exists");
                     Attach(name, SqliteOpenMode.ReadWriteCreate);
+                    // The WAL journal is kept in the file, so every later connection opens it shared.
+                    using (var wal = new SqliteCommand("PRAGMA journal_mode=WAL", database))
+                        wal.ExecuteNonQuery();
                     break;
                 case "DROP DATABASE":
                     if (!File.Exists(name + ".db"))
