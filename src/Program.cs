@@ -169,9 +169,7 @@ namespace Perf10_CS_ADO
         static void ReporterThread()
         {
             for (int i = 1; true; i++) {
-                // The 1000 here is used as milliseconds, which gives the one-second report
-                // interval; it only equals transactionSize by value.
-                System.Threading.Thread.Sleep(transactionSize);
+                Thread.Sleep(1000);
                 if (shutdown)
                     return;
                 // The i-th report comes after about i seconds of sleeping, so dividing by i gives
