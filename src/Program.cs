@@ -156,7 +156,7 @@ namespace Perf10_CS_ADO
 
             Console.WriteLine("Reading the contents of the table");
             while (!shutdown) {
-                var result = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 queriesExecuted += 1;
             }
 
